@@ -44,8 +44,9 @@ while ((line = Console.ReadLine()) != null)
     }
     else if (words[0] == "slide" && space > 0 && float.TryParse(rest.Substring(space + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
     {
-        Slider slider = rows.Find(rest.Substring(0, space))?.Find("WeightSlider")?.GetComponent<Slider>();
-        if (slider == null) Console.WriteLine($"no slider on a row named '{rest.Substring(0, space)}' (type lobby first)");
+        string name = rest.Substring(0, space);
+        Slider slider = rows.Find(name)?.Find("WeightSlider")?.GetComponent<Slider>();
+        if (slider == null) Console.WriteLine($"no slider on a row named '{name}' (type lobby first)");
         else slider.value = value;
     }
     else if (words[0] == "scene" && rest != "")

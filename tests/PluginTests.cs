@@ -60,7 +60,9 @@ public class PluginTests
         return Util.LoadedPreset;
     }
 
-    private Transform Row(string name) => host.Presets.transform.Find("ButtonContainer").Find(name);
+    private Transform Container => host.Presets.transform.Find("ButtonContainer");
+
+    private Transform Row(string name) => Container.Find(name);
 
     private Slider SliderOn(string name) => Row(name).Find("WeightSlider")?.GetComponent<Slider>();
 
@@ -136,7 +138,7 @@ public class PluginTests
         Assert.Single(Enumerable.Range(0, once.childCount), i => once.GetChild(i).gameObject.name == "WeightSlider");
 
         var header = new GameObject("Header", typeof(RectTransform));
-        header.transform.SetParent(host.Presets.transform.Find("ButtonContainer"), false);
+        header.transform.SetParent(Container, false);
         header.AddComponent<TextMeshProUGUI>().text = "Header";
         host.Presets.PopulatePresetList();
         Assert.Null(Row("Header").Find("WeightSlider"));
