@@ -364,7 +364,7 @@ namespace RandomPresetSwapper
             Component label = FindLabel(row);
             if (label == null) return;
             string key = GetText(label);
-            if (string.IsNullOrEmpty(key) || !_cachedOrLiveHas(key)) return;
+            if (string.IsNullOrEmpty(key) || !HasPreset(key)) return;
             // Because of this check, rebuilding the list repeatedly does not stack more sliders on
             // a row.
             if (row.Find("WeightSlider") != null) return; // already done
@@ -488,7 +488,7 @@ namespace RandomPresetSwapper
         /// Reads the live manager's utility when a manager exists and otherwise falls back to the
         /// cached one. Returns false if neither utility has a presets table.
         /// </summary>
-        static bool _cachedOrLiveHas(string name)
+        static bool HasPreset(string name)
         {
             WeaponPresetManager mgr = WeaponPresetManager.Instance;
             WeaponPresetUtility u = mgr != null ? mgr.weaponPresetUtil : _cachedUtil;
