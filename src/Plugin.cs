@@ -399,7 +399,7 @@ namespace RandomPresetSwapper
             var fillImg = fill.gameObject.AddComponent<Image>();
             fillImg.color = new Color(0.25f, 0.75f, 0.35f, 1f);
             // The fill no longer receives pointer raycasts.
-            fill.raycastTargetOff();
+            fill.DisableRaycastTarget();
 
             RectTransform handleArea = NewRect("Handle Slide Area", objRect);
             Stretch(handleArea);
@@ -502,7 +502,7 @@ namespace RandomPresetSwapper
         /// Turns off raycast targeting on the rect's Graphic, if it has one. Rects without a
         /// Graphic are left as they are.
         /// </summary>
-        public static void raycastTargetOff(this RectTransform rt)
+        public static void DisableRaycastTarget(this RectTransform rt)
         {
             Graphic g = rt.GetComponent<Graphic>();
             if (g != null) g.raycastTarget = false;
