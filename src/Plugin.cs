@@ -374,24 +374,24 @@ namespace RandomPresetSwapper
 
             // Placed via anchors (fraction of the row), not the row's height.
             // Config-adjustable.
-            RectTransform objRect = NewRect("WeightSlider", row);
+            RectTransform sliderRect = NewRect("WeightSlider", row);
             // With ignoreLayout on, a layout group on the row does not place or resize the slider,
             // so the anchors below decide its position alone.
-            var le = objRect.gameObject.AddComponent<LayoutElement>();
+            var le = sliderRect.gameObject.AddComponent<LayoutElement>();
             le.ignoreLayout = true;
             // The bar covers the bottom 20% of the row's height. Horizontally it spans the
             // configured fractions, which by default run from 3% to 80% of the row's width.
-            objRect.anchorMin = new Vector2(_sliderLeft.Value, 0f);
-            objRect.anchorMax = new Vector2(_sliderRight.Value, 0.2f);
-            objRect.offsetMin = Vector2.zero;
-            objRect.offsetMax = Vector2.zero;
+            sliderRect.anchorMin = new Vector2(_sliderLeft.Value, 0f);
+            sliderRect.anchorMax = new Vector2(_sliderRight.Value, 0.2f);
+            sliderRect.offsetMin = Vector2.zero;
+            sliderRect.offsetMax = Vector2.zero;
 
-            RectTransform bg = NewRect("Background", objRect);
+            RectTransform bg = NewRect("Background", sliderRect);
             Stretch(bg);
             var bgImg = bg.gameObject.AddComponent<Image>();
             bgImg.color = new Color(0.1f, 0.1f, 0.1f, 0.9f);
 
-            RectTransform fillArea = NewRect("Fill Area", objRect);
+            RectTransform fillArea = NewRect("Fill Area", sliderRect);
             Stretch(fillArea);
 
             RectTransform fill = NewRect("Fill", fillArea);
@@ -401,7 +401,7 @@ namespace RandomPresetSwapper
             // The fill no longer receives pointer raycasts.
             fill.DisableRaycastTarget();
 
-            RectTransform handleArea = NewRect("Handle Slide Area", objRect);
+            RectTransform handleArea = NewRect("Handle Slide Area", sliderRect);
             Stretch(handleArea);
             handleArea.offsetMin = new Vector2(6f, 0f);   // inset so the thumb is
             handleArea.offsetMax = new Vector2(-6f, 0f);  // grabbable at both ends
@@ -415,7 +415,7 @@ namespace RandomPresetSwapper
             var handleImg = handle.gameObject.AddComponent<Image>();
             handleImg.color = Color.white;
 
-            Slider slider = objRect.gameObject.AddComponent<Slider>();
+            Slider slider = sliderRect.gameObject.AddComponent<Slider>();
             slider.fillRect = fill;
             slider.handleRect = handle;
             slider.targetGraphic = handleImg;
@@ -439,7 +439,7 @@ namespace RandomPresetSwapper
             try
             {
                 // The readout is cloned from the label so it uses the same font and style.
-                GameObject go = UnityEngine.Object.Instantiate(label.gameObject, objRect);
+                GameObject go = UnityEngine.Object.Instantiate(label.gameObject, sliderRect);
                 go.name = "WeightValue";
                 RectTransform vrt = (RectTransform)go.transform;
                 Stretch(vrt);  // stretches over the bar
@@ -447,15 +447,15 @@ namespace RandomPresetSwapper
                 // The clone has the same component type as the label, so it is fetched by that
                 // type.
                 valueText = go.GetComponent(label.GetType());
-                Type tt = valueText.GetType();
+                Type textType = valueText.GetType();
 
                 // Small, fixed-size, non-wrapping.
-                PropertyInfo fs = tt.GetProperty("fontSize");
+                PropertyInfo fs = textType.GetProperty("fontSize");
                 // These properties are looked up by name and set only if present.
                 if (fs != null) fs.SetValue(valueText, 12f, null);
-                PropertyInfo autosize = tt.GetProperty("enableAutoSizing");
+                PropertyInfo autosize = textType.GetProperty("enableAutoSizing");
                 if (autosize != null) autosize.SetValue(valueText, false, null);
-                PropertyInfo wrap = tt.GetProperty("enableWordWrapping");
+                PropertyInfo wrap = textType.GetProperty("enableWordWrapping");
                 if (wrap != null) wrap.SetValue(valueText, false, null);
 
                 Graphic g = valueText as Graphic;
