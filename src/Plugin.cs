@@ -369,8 +369,7 @@ namespace RandomPresetSwapper
             // a row.
             if (row.Find("WeightSlider") != null) return; // already done
 
-            var rowRect = row as RectTransform;
-            if (rowRect == null) return;
+            if (!(row is RectTransform)) return;
 
             // Placed via anchors (fraction of the row), not the row's height.
             // Config-adjustable.
