@@ -14,13 +14,14 @@ using Xunit;
 public sealed class Host
 {
     public readonly string Dir = Directory.CreateTempSubdirectory().FullName;
+    public string WeightsFile => Path.Combine(Dir, "RandomPresetSwapper.weights.txt");
     public readonly Plugin Plugin;
     public readonly NetworkManager Network;
     public readonly WeaponPresetManager Presets;
 
     public Host()
     {
-        File.WriteAllLines(Path.Combine(Dir, "RandomPresetSwapper.weights.txt"), new[]
+        File.WriteAllLines(WeightsFile, new[]
         {
             "NoTab", "Gone\t3", "Tab\tName\t7", "High\t15", "Low\t-3", "Bad\tx", "Twice\t2", "Twice\t9",
             "Zero\t0", "Nil\t0", "None\t0",
@@ -124,7 +125,7 @@ public class PluginTests
         slider.value = 0;
         Assert.Equal("0", Readout(slider));
         Assert.All(Enumerable.Range(0, 20), _ => Assert.Equal("Other", Load("Map")));
-        var lines = File.ReadAllLines(Path.Combine(host.Dir, "RandomPresetSwapper.weights.txt"));
+        var lines = File.ReadAllLines(host.WeightsFile);
         Assert.Contains("Slid\t0", lines);
     }
 
@@ -152,7 +153,7 @@ public class PluginTests
         Assert.Equal(new[] { 7f, 10f, 0f, 5f, 9f, 5f }, Util.Presets.Keys.Select(k => SliderOn(k).value));
 
         SliderOn("Unlisted").value = 4;
-        var lines = File.ReadAllLines(Path.Combine(host.Dir, "RandomPresetSwapper.weights.txt"));
+        var lines = File.ReadAllLines(host.WeightsFile);
         Assert.Subset(lines.ToHashSet(), new[] { "Gone\t3", "High\t10", "Low\t0", "Tab\tName\t7", "Twice\t9", "Unlisted\t4" }.ToHashSet());
     }
 
